@@ -167,8 +167,9 @@ namespace GoodGame.Tests
                 var args = new StartStreamArgs();
                 Assert.True(form.StreamAuth.GetRtmp(args));
                 Assert.Null(args.Exception);
-                Assert.Equal("rtmp://ingest.example/live", args.RtmpUrl);
-                Assert.Equal("5021?pwd=sample-publish-key", args.StreamName);
+                Assert.Equal("rtmp://ingest.example/live?key=sample-publish-key", args.RtmpUrl);
+                Assert.Equal("5021", args.StreamName);
+                Assert.Equal("inline", form.Channel.GetRtmpConfig("rtmp_args"));
                 Assert.NotEqual(expired, auth.AccessTokenJson.access_token);
             }
         }
@@ -191,6 +192,7 @@ namespace GoodGame.Tests
         {
             using (var form = Api.SignIn())
             {
+                Assert.True(form.StreamAuth.GetRtmp(new StartStreamArgs()));
                 var monitor = (LiveStats)form.CreateStreamMonitor("streamer");
                 monitor.Interval = 50;
                 var polled = new AutoResetEvent(false);

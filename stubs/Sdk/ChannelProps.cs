@@ -43,7 +43,7 @@ namespace SplitMediaLabs.Xsplit.AddinFramework
         public Button btnOK = new Button(), btnCancel = new Button(), btnDeleteChannel = new Button();
         public TextBox txtUsername = new TextBox(), txtPassword = new TextBox(), txtnumBitrate = new TextBox();
         public PictureBox pictureBox1 = new PictureBox(), pictureBox2 = new PictureBox(), pbMultitrack = new PictureBox();
-        public LinkLabel lnkSignUpHere = new LinkLabel();
+        public LinkLabel lnkSignUpHere = new LinkLabel { AutoSize = true };
         public Panel pnlBwTest = new Panel(), pnlMainBorder = new Panel(), pnlNConfigure = new Panel(), pnlNExtra = new Panel(),
             pnlNBuffer = new Panel(), pnlNResolution = new Panel(), pnlNPreset = new Panel(), pnlNMaxKeyint = new Panel(),
             pnlNQuality = new Panel(), pnlStrictCBR = new Panel(), pnlNFPS = new Panel();
@@ -125,7 +125,7 @@ namespace SplitMediaLabs.Xsplit.AddinFramework
             Place(grpVideoEncoding, new Label(), 8, 24, 110, "Max bitrate (kbps):");
             Place(grpVideoEncoding, numMaxBitrate2, 120, 21, 80);
             Place(grpVideoEncoding, cboMode, 210, 21, 70).Items.AddRange(new object[] { "CBR", "VBR" });
-            Place(grpVideoEncoding, pnlNConfigure, 290, 19, 100);
+            Place(grpVideoEncoding, pnlNConfigure, 290, 19, 100).Height = 28;
             Place(pnlNConfigure, new Button(), 0, 0, 90, "Configure...").Click += ConfigureVideoEncoding;
 
             Place(this, grpAudioEncoding, 71, 180, 519, "Audio encoding").Height = 46;
