@@ -84,7 +84,7 @@ namespace GoodGame
         public bool SaveTokenCredentials(AccessTokenJson json)
         {
             oauth.AccessTokenJson = json;
-            ServiceProfiles.Add(oauth.CreateNewAccount());
+            ServiceProfiles.Insert(0, oauth.CreateNewAccount());
             Host.StoreShareServiceData(ServiceId + oauth.Username, ServiceProfiles.Serialize());
             return oauth.IsAuthorized;
         }

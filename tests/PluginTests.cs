@@ -63,13 +63,16 @@ namespace GoodGame.Tests
             return form;
         }
 
-        public static frmGoodGame SignIn(string password = "secret")
+        public static frmGoodGame SignIn(params string[] passwords)
         {
             var form = OpenForm();
             form.txtUsername.Text = "streamer";
-            form.txtPassword.Text = password;
             Validate(form.txtUsername);
-            Validate(form.txtPassword);
+            foreach (string password in passwords.Length > 0 ? passwords : new[] { "secret" })
+            {
+                form.txtPassword.Text = password;
+                Validate(form.txtPassword);
+            }
             return form;
         }
 
@@ -123,7 +126,7 @@ namespace GoodGame.Tests
         [Fact]
         public void SignInSavesTokenFillsChannelsAndIsLoadedByTheNextForm()
         {
-            using (var form = Api.SignIn())
+            using (var form = Api.SignIn("wrong", "secret"))
             {
                 Assert.Equal(new object[] { "streamer" }, form.cboStreamChannel.Items.Cast<object>());
                 Assert.Equal("5021", form.Channel.StreamName);
