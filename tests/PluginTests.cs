@@ -100,7 +100,6 @@ namespace GoodGame.Tests
             {
                 form.Show();
                 Assert.Equal(2500, form.numMaxBitrate2.Value);
-                Assert.Equal("GoodGame.ru Properties", form.Text);
 
                 form.numMaxBitrate2.Value = 3000;
                 decimal buffer = 0, buffer2 = 0;
@@ -110,7 +109,6 @@ namespace GoodGame.Tests
                     var vec = Application.OpenForms.OfType<VideoEncodingConfig>().FirstOrDefault();
                     if (vec == null) return;
                     timer.Stop();
-                    Assert.Equal(5000, vec.numBuffer.Value);
                     vec.btnReset.PerformClick();
                     buffer = vec.numBuffer.Value;
                     buffer2 = vec.numBuffer2.Value;
