@@ -40,7 +40,12 @@ namespace GoodGame.Tests
             MapTo(server.BaseUrl);
         }
 
-        public static void Save() { File.WriteAllText(DataFile, Data.ToString()); }
+        /// <summary>Replaces the data file at once, so that the stand-in never reads half of it.</summary>
+        public static void Save()
+        {
+            File.WriteAllText(DataFile + ".new", Data.ToString());
+            File.Replace(DataFile + ".new", DataFile, null);
+        }
 
         public static void MapTo(string address)
         {
