@@ -63,11 +63,8 @@ namespace GoodGameApi
                 JObject answer;
                 try
                 {
-                    lock (accessTokens)
-                    {
-                        answer = Answer(context.Request.Url.AbsolutePath, context.Request.QueryString["client_secret"],
-                            HttpUtility.ParseQueryString(body));
-                    }
+                    answer = Answer(context.Request.Url.AbsolutePath, context.Request.QueryString["client_secret"],
+                        HttpUtility.ParseQueryString(body));
                 }
                 catch (Exception ex)
                 {
