@@ -311,14 +311,16 @@ namespace GoodGame
                 else
                 {
                     streamArgs.Exception = new ShowMessageException(rtmpJson.error_desc);
+                    rtmpResult = false;
                 }
             }
             catch (Exception ex)
             {
                 streamArgs.Exception = ex;
+                rtmpResult = false;
             }
 
-            rtmpResult = !String.IsNullOrEmpty(Channel.RtmpUrl);
+            rtmpResult = rtmpResult && !String.IsNullOrEmpty(Channel.RtmpUrl);
 
             return isRtmpValid = rtmpResult;
         }

@@ -94,7 +94,6 @@ namespace GoodGame
             var b = programmaticChange;
             programmaticChange = true;
             txtUsername.Text = txtUsername.Text.Trim();
-            txtPassword.Text = txtPassword.Text.Trim();
             programmaticChange = b;
 
             if (txtUsername.Text.Length > 0) 
@@ -108,7 +107,7 @@ namespace GoodGame
                 if (!oauth.IsAuthorized || oauth.Username != txtUsername.Text ||
                     oauth.Password != txtPassword.Text)
                 {
-                    if (txtUsername.Text.Length > 0 && txtPassword.Text.Length > 0)
+                    if (txtUsername.Text.Length > 0 && txtPassword.Text.Trim().Length > 0)
                     {
                         AccessTokenJson json;
                         using (new WaitCursor())

@@ -8,6 +8,10 @@ namespace GoodGame
     public class frmLogin : Form
     {
         private Auth _auth;
+        private IntPtr _iconHandle;
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr handle);
 
         private System.ComponentModel.IContainer components;
         protected System.Windows.Forms.Label lblLivePassword;
@@ -34,7 +38,11 @@ namespace GoodGame
             InitializeComponent();
             CenterToParent();
             txtUsername.Text = txtusername;
-            Icon = System.Drawing.Icon.FromHandle(Properties.Resources._16x16_goodgame.GetHicon());
+            using (var bitmap = Properties.Resources._16x16_goodgame)
+            {
+                _iconHandle = bitmap.GetHicon();
+            }
+            Icon = System.Drawing.Icon.FromHandle(_iconHandle);
             linkSignup.Links.Clear();
             linkSignup.Links.Add(0, linkSignup.Text.Length, signUpLinkUrl);
             linkSignup.LinkClicked += linkSignup_LinkClicked;
@@ -49,9 +57,8 @@ namespace GoodGame
         private void btnOK_Click(object sender, EventArgs e)
         {
             txtUsername.Text = txtUsername.Text.Trim();
-            txtPassword.Text = txtPassword.Text.Trim();
 
-            if (txtUsername.Text.Length == 0 || txtPassword.Text.Length == 0)
+            if (txtUsername.Text.Length == 0 || txtPassword.Text.Trim().Length == 0)
             {
                 return;
             }
@@ -85,6 +92,12 @@ namespace GoodGame
             }
             // Call base class implementation.
             base.Dispose(disposing);
+            // Icon.FromHandle does not own the icon handle; on Windows it is destroyed here.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                DestroyIcon(_iconHandle);
+            }
+            _iconHandle = IntPtr.Zero;
         }
 
         private void InitializeComponent()
