@@ -16,7 +16,7 @@ namespace GoodGame
 
         private bool isRtmpValid;
 
-        private frmGoodGame mParent2 = default(frmGoodGame);
+        private frmGoodGame mParentForm = null;
 
         private const string ValidRtmpUrlPattern =
             @"^(rtmp[ts]?)://[-A-Z0-9+&@#/%?=~_|$!:,.;]*[A-Z0-9+&@#/%=~_|$]";
@@ -35,17 +35,17 @@ namespace GoodGame
         {
             AccessTokenJson = new AccessTokenJson();
             mParent = parent;
-            mParent2 = (frmGoodGame) mParent;
+            mParentForm = (frmGoodGame) mParent;
         }
 
         ~Auth()
         {
-            mParent = mParent2 = null;
+            mParent = mParentForm = null;
         }
 
         public void Dispose()
         {
-            mParent = mParent2 = null;
+            mParent = mParentForm = null;
         }
 
         public override bool CheckRtmp()
@@ -110,7 +110,7 @@ namespace GoodGame
                             throw new ShowMessageException(jsonResponse.error_desc);
                         }
                         throw new ShowMessageException(
-                            mParent2.GetLocalizedText("msgGeneralWebApiError"));
+                            mParentForm.GetLocalizedText("msgGeneralWebApiError"));
                     }
                 }
             }
@@ -149,7 +149,7 @@ namespace GoodGame
 
             atJson.username = Username;
 
-            return mParent2.SaveTokenCredentials(atJson);
+            return mParentForm.SaveTokenCredentials(atJson);
         }
 
         internal ServiceProperties CreateNewAccount()
@@ -253,7 +253,7 @@ namespace GoodGame
             if (AccessTokenJson == null || String.IsNullOrEmpty(AccessTokenJson.access_token))
             {
                 Username = Channel.Username;
-                mParent2.LoadTokenCredentials();
+                mParentForm.LoadTokenCredentials();
             }
             try
             {
@@ -283,7 +283,7 @@ namespace GoodGame
                     }
                     else
                     {
-                        mParent2.LoadTokenCredentials();
+                        mParentForm.LoadTokenCredentials();
                         rtmpJson = new RtmpJson()
                         {
                             success = AccessTokenJson.success,
