@@ -20,11 +20,11 @@ namespace GoodGame
 
         private const string ValidRtmpUrlPattern =
             @"^(rtmp[ts]?)://[-A-Z0-9+&@#/%?=~_|$!:,.;]*[A-Z0-9+&@#/%=~_|$]";
-        internal const Char Xep = '@';
+        internal const Char AtSign = '@';
 
 
         /// <summary>
-        /// ChannelName 
+        /// Key of the channel id in the channel's RTMP config
         /// </summary>
         internal const string ChannelIdName = "channel_id";
 
@@ -359,13 +359,13 @@ namespace GoodGame
 
             try
             {
-                string rtmpInfoGetter = Utils.GenerateHttpWebRequestResponse(Urls.GetLiveChannelUrl,
+                string json = Utils.GenerateHttpWebRequestResponse(Urls.GetLiveChannelUrl,
                     "oauth_token=" + AccessTokenJson.access_token +
                     "&channel_id=" + Channel.StreamName, "POST");
-                Utils.WriteToDebugView(Urls.GetLiveChannelUrl + " response: " + rtmpInfoGetter, "devdebug");
-                if (!String.IsNullOrEmpty(rtmpInfoGetter))
+                Utils.WriteToDebugView(Urls.GetLiveChannelUrl + " response: " + json, "devdebug");
+                if (!String.IsNullOrEmpty(json))
                 {
-                    channel = Utils.FromJson<ChannelJson>(rtmpInfoGetter);
+                    channel = Utils.FromJson<ChannelJson>(json);
                 }
             }
             catch (Exception ex)
