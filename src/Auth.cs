@@ -219,14 +219,12 @@ namespace GoodGame
             uint charVal;
             string hexVal;
             StringBuilder myStr = new StringBuilder();
-            string tmpStr = Data;
 
             //I store the encrypted data as Hex values - that's why I
             //need to convert each character to its Ascii to its Hex values
-            for (int i = 0; i < tmpStr.Length; ++i)
+            for (int i = 0; i < Data.Length; ++i)
             {
-                char tmpChar = tmpStr[i];
-                charVal = Convert.ToUInt32(tmpChar);
+                charVal = Convert.ToUInt32(Data[i]);
 
                 //Get the Hex value associated with my Ascii value
                 hexVal = charVal.ToString("X");
