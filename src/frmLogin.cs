@@ -24,8 +24,9 @@ namespace GoodGame
 
         public AccessTokenJson AccessTokenJson
         {
-            get { return auJson; }
-        } AccessTokenJson auJson = new AccessTokenJson();
+            get { return _accessTokenJson; }
+        }
+        private AccessTokenJson _accessTokenJson = new AccessTokenJson();
 
 
         public frmLogin()
@@ -33,11 +34,11 @@ namespace GoodGame
            InitializeComponent();
         }
 
-        public frmLogin(string txtusername, string signUpLinkUrl, Auth oauth)
+        public frmLogin(string username, string signUpLinkUrl, Auth oauth)
         {
             InitializeComponent();
             CenterToParent();
-            txtUsername.Text = txtusername;
+            txtUsername.Text = username;
             using (var bitmap = Properties.Resources._16x16_goodgame)
             {
                 _iconHandle = bitmap.GetHicon();
@@ -67,7 +68,7 @@ namespace GoodGame
             if (aToken.success)
             {
                 aToken.username = txtUsername.Text;
-                auJson = aToken;
+                _accessTokenJson = aToken;
                 Close();
             }
             else
