@@ -91,10 +91,10 @@ namespace GoodGame
 
         void UsernameOrPasswordValidated(object sender, EventArgs e)
         {
-            var b = programmaticChange;
+            var wasProgrammaticChange = programmaticChange;
             programmaticChange = true;
             txtUsername.Text = txtUsername.Text.Trim();
-            programmaticChange = b;
+            programmaticChange = wasProgrammaticChange;
 
             if (txtUsername.Text.Length > 0) 
             {
